@@ -28,6 +28,96 @@ public sealed class CredentialReader
     }
 
     /// <summary>
+    /// The user name, the kind of credential and its fingerprint; null when the request has no
+    /// User-Name, or one that is not UTF-8.
+    /// </summary>
+    public Credentials? Read(RadiusPacket packet, SharedSecret secret)
+    {
+        ArgumentNullException.ThrowIfNull(packet);
+        ArgumentNullException.ThrowIfNull(secret);
+
+        if (!packet.TryGetAttribute(RadiusAttributeType.UserName, out var name)) return null;
+        string userName;
+        try { userName = StrictUtf8.GetString(name.Value.Span); }
+        catch (System.Text.DecoderFallbackException) { return null; }
+
+        using var hmac = IncrementalHash.CreateHMAC(HashAlgorithmName.SHA256, _key);
+        Append(hmac, RadiusAttributeType.UserName, 0, name.Value.Span);
+
+        var kind = CredentialKind.None;
+        if (packet.TryGetAttribute(RadiusAttributeType.UserPassword, out var password))
+        {
+            kind = CredentialKind.Pap;
+            // The password itself, so a retransmission under another authenticator has the same
+            // fingerprint; the padding is not part of it.
+            var revealed = RadiusCrypto.Conceal(password.Value.Span, secret.Octets, packet.Authenticator.Span, hide: false);
+            Append(hmac, RadiusAttributeType.UserPassword, 0, revealed.AsSpan().TrimEnd((byte)0));
+        }
+        else if (packet.TryGetAttribute(RadiusAttributeType.ChapPassword, out var chap))
+        {
+            kind = CredentialKind.Chap;
+            Append(hmac, RadiusAttributeType.ChapPassword, 0, chap.Value.Span);
+            if (packet.TryGetAttribute(RadiusAttributeType.ChapChallenge, out var challenge))
+                Append(hmac, RadiusAttributeType.ChapChallenge, 0, challenge.Value.Span);
+            else
+                Append(hmac, RequestAuthenticatorTag, 0, packet.Authenticator.Span);
+        }
+        else if (TryGetMicrosoft(packet, MsChapResponse, out var response)
+                 || TryGetMicrosoft(packet, MsChap2Response, out response))
+        {
+            kind = response.Type == MsChapResponse ? CredentialKind.MsChap : CredentialKind.MsChapV2;
+            Append(hmac, RadiusAttributeType.VendorSpecific, response.Type, response.Value.Span);
+            if (TryGetMicrosoft(packet, MsChapChallenge, out var challenge))
+                Append(hmac, RadiusAttributeType.VendorSpecific, MsChapChallenge, challenge.Value.Span);
+        }
+        else if (packet.TryGetAttribute(RadiusAttributeType.EapMessage, out _))
+        {
+            kind = CredentialKind.Eap;
+            foreach (var attribute in packet.Attributes)
+                if (attribute.Type is RadiusAttributeType.EapMessage or RadiusAttributeType.State)
+                    Append(hmac, attribute.Type, 0, attribute.Value.Span);
+        }
+
+        var hasCallingStation = packet.TryGetAttribute(RadiusAttributeType.CallingStationId, out var station);
+        if (hasCallingStation)
+            Append(hmac, RadiusAttributeType.CallingStationId, 0, station.Value.Span);
+
+        Span<byte> hash = stackalloc byte[32];
+        hmac.GetHashAndReset(hash);
+        return new Credentials(userName, kind, new CredentialFingerprint(
+            BinaryPrimitives.ReadUInt128BigEndian(hash[..16]), BinaryPrimitives.ReadUInt128BigEndian(hash[16..])),
+            hasCallingStation);
+    }
+
+    /// <summary>The first Microsoft sub-attribute (RFC 2548) of the type.</summary>
+    private static bool TryGetMicrosoft(RadiusPacket packet, byte type, out RadiusAttribute found)
+    {
+        var subAttributes = new List<RadiusAttribute>();
+        foreach (var attribute in packet.Attributes)
+        {
+            if (attribute.Type != RadiusAttributeType.VendorSpecific || attribute.Value.Length < 4
+                || VendorSpecific.VendorId(attribute.Value.Span) != Microsoft) continue;
+            subAttributes.Clear();
+            if (!VendorSpecific.TryReadSubAttributes(attribute.Value, subAttributes)) continue;
+            foreach (var sub in subAttributes)
+            {
+                if (sub.Type != type) continue;
+                found = sub;
+                return true;
+            }
+        }
+        found = default;
+        return false;
+    }
+
+    private static readonly System.Text.UTF8Encoding StrictUtf8 = new(false, throwOnInvalidBytes: true);
+
+    private const uint Microsoft = 311;
+    private const byte MsChapResponse = 1;
+    private const byte MsChapChallenge = 11;
+    private const byte MsChap2Response = 25;
+
+    /// <summary>
     /// Tag for the request authenticator in the fingerprinted input.
     /// </summary>
     private const byte RequestAuthenticatorTag = 255;

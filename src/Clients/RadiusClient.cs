@@ -54,6 +54,18 @@ public sealed class RadiusClient
 
     public override string ToString() => Name;
 
+    /// <summary>Counts a packet into work unless the client already has <paramref name="limit"/> of that kind in work.</summary>
+    public bool TryEnter(int limit, bool accounting)
+    {
+        ref var inFlight = ref accounting ? ref _accountingInFlight : ref _inFlight;
+        if (Interlocked.Increment(ref inFlight) <= limit) return true;
+        Interlocked.Decrement(ref inFlight);
+        return false;
+    }
+
+    /// <summary>Counts a packet out of work.</summary>
+    public void Exit(bool accounting) => Interlocked.Decrement(ref accounting ? ref _accountingInFlight : ref _inFlight);
+
     private int _inFlight;
 
     private int _accountingInFlight;

@@ -35,7 +35,7 @@ public sealed class StatusServerHandler : IRadiusHandler
     private readonly ConcurrentDictionary<RadiusClient, Answered> _answered = new();
     private readonly ConcurrentDictionary<(RadiusClient Client, string Event), long> _lastWarning = new();
 
-    public StatusServerHandler(IRadiusHandler next, bool accounting, Counters counters, Log log, TimeProvider time)
+    public StatusServerHandler(IRadiusHandler next, bool answerAccounting, Counters counters, Log log, TimeProvider time)
     {
         ArgumentNullException.ThrowIfNull(next);
         ArgumentNullException.ThrowIfNull(counters);
@@ -43,7 +43,7 @@ public sealed class StatusServerHandler : IRadiusHandler
         ArgumentNullException.ThrowIfNull(time);
 
         _next = next;
-        _accounting = accounting;
+        _accounting = answerAccounting;
         _counters = counters;
         _log = log;
         _time = time;

@@ -53,7 +53,7 @@ internal enum ReplyRead
 /// </summary>
 internal enum ShareEntry
 {
-    Taken,
+    Entered,
     ClientFull,
     SharedFull,
     AllFull

@@ -107,7 +107,7 @@ public sealed class ServerPasswordCheck : IPasswordCheck
             // then adds its two header octets plus its value, so a 10-octet value adds 12.
             int length = RadiusCrypto.MinimumReplyLength(_request.Packet);
             foreach (RadiusAttribute attribute in reply.Attributes)
-                if (attribute.Type != RadiusAttributes.ProxyState && attribute.Type != RadiusAttributes.MessageAuthenticator)
+                if (attribute.Type != RadiusAttributeType.ProxyState && attribute.Type != RadiusAttributeType.MessageAuthenticator)
                 {
                     kept.Add(attribute);
                     // Only kept attributes count, since the dropped Proxy-State and

@@ -181,7 +181,7 @@ public static class StatusProbe
                 // be reported as AnsweredWithoutMessageAuthenticator.
                 if (RadiusCrypto.VerifyReply(reply, authenticator, secret, false) != ReplyCheck.Ok)
                     return StatusAnswer.NotVerified;
-                return reply.TryGetAttribute(RadiusAttributes.MessageAuthenticator, out _)
+                return reply.TryGetAttribute(RadiusAttributeType.MessageAuthenticator, out _)
                     ? StatusAnswer.Answered : StatusAnswer.AnsweredWithoutMessageAuthenticator;
             // A server may answer Status-Server with an Accounting-Response; it is checked by its
             // response authenticator only.
