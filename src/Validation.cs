@@ -46,7 +46,7 @@ internal static class Validation
                     StatusAnswer.Answered => "answered",
                     StatusAnswer.AnsweredWithoutMessageAuthenticator => "answered without Message-Authenticator",
                     StatusAnswer.NotVerified => "answered, but not with this secret",
-                    StatusAnswer.Refused => "refused: nothing listens there",
+                    StatusAnswer.Refused => "no answer, the port is closed",
                     StatusAnswer.NameNotResolved => "the name has no address",
                     StatusAnswer.NotSent => "could not be sent",
                     _ => "no answer",
