@@ -174,30 +174,22 @@ public sealed class LoginTracker
         switch (check.Verdict)
         {
             case PasswordVerdict.NoAnswer:
-                _counters.Add(Counter.PasswordCheckNoAnswer);
-                return Decided(request, credentials, "password_check_no_answer", null);
+                return Decided(request, credentials, "password_check_no_answer", null, Counter.PasswordCheckNoAnswer);
             case PasswordVerdict.Refused:
                 return Decided(request, credentials, "password_check_refused", Verdict.Rejected);
             case PasswordVerdict.Reject:
-                _counters.Add(Counter.PasswordRejected);
-                return Decided(request, credentials, "password_rejected", Verdict.Rejected);
+                return Decided(request, credentials, "password_rejected", Verdict.Rejected, Counter.PasswordRejected);
             case PasswordVerdict.Challenge:
                 return Decided(request, credentials, "challenge", new Verdict(RadiusCode.AccessChallenge, check.Attributes));
         }
 
         var accepted = new Verdict(RadiusCode.AccessAccept, check.Attributes);
         if (isAclDownload)
-        {
-            _counters.Add(Counter.GatewayRequestsPassed);
-            return Decided(request, credentials, "gateway_request_passed", accepted);
-        }
+            return Decided(request, credentials, "gateway_request_passed", accepted, Counter.GatewayRequestsPassed);
 
         var approvalKey = (credentials.UserName, credentials.Fingerprint);
         if (credentials.HasCallingStation && WasApproved(approvalKey))
-        {
-            _counters.Add(Counter.LoginResultsReused);
-            return Decided(request, credentials, "approval_reused", accepted);
-        }
+            return Decided(request, credentials, "approval_reused", accepted, Counter.LoginResultsReused);
 
         using var timeout = new CancellationTokenSource(_options.LoginTimeout, _time);
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeout.Token);
@@ -208,17 +200,12 @@ public sealed class LoginTracker
             switch (user.Outcome)
             {
                 case UserLookupOutcome.Unknown:
-                    _counters.Add(Counter.LoginsUserUnknown);
-                    return Decided(request, credentials, "user_unknown", Verdict.Rejected);
+                    return Decided(request, credentials, "user_unknown", Verdict.Rejected, Counter.LoginsUserUnknown);
                 case UserLookupOutcome.Failed:
-                    _counters.Add(Counter.LoginsUserLookupFailed);
-                    return Decided(request, credentials, "user_lookup_failed", Verdict.Rejected);
+                    return Decided(request, credentials, "user_lookup_failed", Verdict.Rejected, Counter.LoginsUserLookupFailed);
             }
             if (!TryPush(credentials.UserName))
-            {
-                _counters.Add(Counter.PushLimited);
-                return Decided(request, credentials, "push_limited", Verdict.Rejected);
-            }
+                return Decided(request, credentials, "push_limited", Verdict.Rejected, Counter.PushLimited);
 
             _counters.Add(Counter.PushesStarted);
             Interlocked.Increment(ref _approvalsRunning);
@@ -241,24 +228,22 @@ public sealed class LoginTracker
         switch (outcome)
         {
             case ApprovalOutcome.Approved:
-                _counters.Add(Counter.LoginsApproved);
                 using (_gate.EnterScope())
                     _approved.Keep(approvalKey, true, _time.GetTimestamp());
-                return Decided(request, credentials, "approved", accepted);
+                return Decided(request, credentials, "approved", accepted, Counter.LoginsApproved);
             case ApprovalOutcome.Denied:
-                _counters.Add(Counter.LoginsDenied);
-                return Decided(request, credentials, "denied", Verdict.Rejected);
+                return Decided(request, credentials, "denied", Verdict.Rejected, Counter.LoginsDenied);
             case ApprovalOutcome.Expired:
-                _counters.Add(Counter.LoginsExpired);
-                return Decided(request, credentials, "expired", Verdict.Rejected);
+                return Decided(request, credentials, "expired", Verdict.Rejected, Counter.LoginsExpired);
             default:
-                _counters.Add(Counter.LoginsFailed);
-                return Decided(request, credentials, "failed", Verdict.Rejected);
+                return Decided(request, credentials, "failed", Verdict.Rejected, Counter.LoginsFailed);
         }
     }
 
-    private Verdict? Decided(RadiusRequest request, Credentials credentials, string result, Verdict? verdict)
+    private Verdict? Decided(RadiusRequest request, Credentials credentials, string result, Verdict? verdict, Counter? counter = null)
     {
+        if (counter is { } counted)
+            _counters.Add(counted);
         _log.Info("login", LogField.Of("client", request.Client.Name), LogField.Of("user", credentials.UserName),
             LogField.Of("result", result));
         return verdict;
