@@ -21,7 +21,7 @@ public class ApiTests
     {
         var config = Peers.ExampleConfig(_apiPort);
         change?.Invoke(config);
-        var (exit, output, _) = CommandLineTests.Main("--validate", "--config", Peers.WriteConfig(config));
+        var (exit, output, _) = CommandLineTests.Run("--validate", "--config", Peers.WriteConfig(config));
         return (exit, output);
     }
 
@@ -87,9 +87,8 @@ public class ApiTests
         {
             var config = Peers.ExampleConfig(_apiPort);
             await using var proxy = await RunningProxy.StartAsync(config);
-            for (var wait = 0; wait < 50 && !proxy.Log().Contains("ixrivex_api_checked"); wait++)
-                await Task.Delay(100);
-            Assert.Contains("\"event\":\"ixrivex_api_checked\",\"service\":\"vpn-service\",\"result\":\"service_found\"", proxy.Log());
+            Assert.Contains("\"event\":\"ixrivex_api_checked\",\"service\":\"vpn-service\",\"result\":\"service_found\"",
+                await proxy.LogOnceAsync("ixrivex_api_checked"));
         }
     }
 

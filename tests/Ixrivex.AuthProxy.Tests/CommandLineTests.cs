@@ -7,7 +7,7 @@ namespace Ixrivex.AuthProxy.Tests;
 public class CommandLineTests
 {
     /// <summary>Runs Program.Main; its exit code and what it printed to standard output and standard error.</summary>
-    internal static (int Exit, string Output, string Error) Main(params string[] args)
+    internal static (int Exit, string Output, string Error) Run(params string[] args)
     {
         var (output, error) = (new StringWriter(), new StringWriter());
         var (oldOutput, oldError) = (Console.Out, Console.Error);
@@ -48,13 +48,13 @@ public class CommandLineTests
     [Fact]
     public void HelpVersionAndUsageErrors()
     {
-        var help = Main("--help");
+        var help = Run("--help");
         Assert.Equal(0, help.Exit);
         Assert.Contains("Usage: ixrivex-authproxy [options]", help.Output);
-        Assert.Equal((0, "2.0.0"), (Main("--version").Exit, Main("--version").Output.Trim()));
+        Assert.Equal((0, "2.0.0"), (Run("--version").Exit, Run("--version").Output.Trim()));
         foreach (var wrong in new[] { new[] { "--verbose" }, ["--config"], ["--log-level", "loud"] })
         {
-            var refused = Main(wrong);
+            var refused = Run(wrong);
             Assert.Equal(64, refused.Exit);
             Assert.Contains("Usage: ixrivex-authproxy", refused.Error);
         }
@@ -64,14 +64,14 @@ public class CommandLineTests
     public void TheServiceOptionIsForWindowsAndNotWithAChecks()
     {
         Assert.Equal((64, "--service is for Windows. On other systems the proxy runs as it is started."),
-            (Main("--service").Exit, Main("--service").Error.Trim()));
-        Assert.Contains("cannot be combined", Main("--service", "--check-config").Error);
+            (Run("--service").Exit, Run("--service").Error.Trim()));
+        Assert.Contains("cannot be combined", Run("--service", "--check-config").Error);
     }
 
     [Fact]
     public void CheckConfigSaysWhatTheExampleRuns()
     {
-        var (exit, output, _) = Main("--check-config", "--config", Peers.ExamplePath);
+        var (exit, output, _) = Run("--check-config", "--config", Peers.ExamplePath);
         Assert.Equal(0, exit);
         Assert.Contains(": valid, 1 client(s), 1 server(s), listen 127.0.0.1:1812, Ixrivex API http://127.0.0.1:8480/api/, "
             + "accounting on 127.0.0.1:1813 with 1 server(s)", output);
@@ -88,7 +88,7 @@ public class CommandLineTests
         var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "authproxy.json");
         // the first two replace the example's settings of the same name
         File.WriteAllText(path, text.StartsWith("{\"listen") ? text : text.Insert(1, File.ReadAllText(Peers.ExamplePath).Trim()[1..^1] + ","));
-        var (exit, output, _) = Main("--check-config", "--config", path);
+        var (exit, output, _) = Run("--check-config", "--config", path);
         Assert.Equal(2, exit);
         Assert.Contains(error, output);
         Assert.Contains(other, output);
@@ -98,7 +98,7 @@ public class CommandLineTests
     [Fact]
     public void CheckConfigSaysWhenTheFileCannotBeRead()
     {
-        var (exit, output, _) = Main("--check-config", "--config", "/nonexistent/authproxy.json");
+        var (exit, output, _) = Run("--check-config", "--config", "/nonexistent/authproxy.json");
         Assert.Equal(2, exit);
         Assert.Contains("error: cannot read /nonexistent/authproxy.json: DirectoryNotFoundException", output);
     }

@@ -146,6 +146,14 @@ internal sealed class RunningProxy : IAsyncDisposable
         return new StreamReader(file).ReadToEnd();
     }
 
+    /// <summary>The log lines once one of them holds <paramref name="text"/>, or after ten seconds.</summary>
+    public async Task<string> LogOnceAsync(string text)
+    {
+        for (var wait = 0; wait < 100 && !Log().Contains(text); wait++)
+            await Task.Delay(100);
+        return Log();
+    }
+
     public async Task<int> StopAsync()
     {
         _stop.Cancel();

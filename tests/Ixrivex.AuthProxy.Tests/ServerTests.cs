@@ -81,7 +81,7 @@ public class ServerTests
         await using (var proxy = await RunningProxy.StartAsync(config))
         {
             Assert.DoesNotContain("Received", Peers.Radclient(AccountingPort(config), "acct", Accounting, timeout: 2));
-            Assert.Contains("\"event\":\"accounting_server_not_answering\"", proxy.Log());
+            Assert.Contains("\"event\":\"accounting_server_not_answering\"", await proxy.LogOnceAsync("accounting_server_not_answering"));
         }
     }
 
