@@ -51,7 +51,7 @@ public sealed class LoginTracker
         _replyCacheTicks = (long)(options.ReplyCacheTime.TotalSeconds * time.TimestampFrequency);
         _minuteTicks = 60 * time.TimestampFrequency;
         _replies = new(_replyCacheTicks, options.MaxCachedReplies);
-        // one approval for each push at most
+        // bounded as the replies are
         _approved = new((long)(options.ApprovalReuseTime.TotalSeconds * time.TimestampFrequency), options.MaxCachedReplies);
     }
 

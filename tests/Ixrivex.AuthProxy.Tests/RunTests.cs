@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Text.Json.Nodes;
 using Ixrivex.AuthProxy.Diagnostics;
@@ -110,6 +111,23 @@ public class RunTests
             (_, _, _) => throw new InvalidOperationException());
         Assert.Equal(70, exit);
         Assert.Contains("\"event\":\"proxy_failed\",\"error\":\"InvalidOperationException\"", File.ReadAllText(log));
+    }
+
+    [Fact]
+    public async Task TheCountersAreReportedOnlyWhenOneHasMoved()
+    {
+        var (counters, output) = (new Counters(), new StringWriter());
+        using var stop = new CancellationTokenSource();
+        // the program's own report, at a shorter interval than its minute
+        var report = (Task)typeof(Program).GetMethod("ReportCountersAsync", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, [counters, new Log(TextWriter.Synchronized(output), LogLevel.Info), TimeSpan.FromMilliseconds(20), stop.Token])!;
+        await Task.Delay(200);
+        Assert.Equal("", output.ToString());
+        counters.Add(Counter.Received);
+        await Task.Delay(200);
+        stop.Cancel();
+        await report;
+        Assert.Single(output.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries), line => line.Contains("\"received\":1,"));
     }
 
     [Fact]
