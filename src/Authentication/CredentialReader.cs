@@ -96,7 +96,7 @@ public sealed class CredentialReader
         foreach (var attribute in packet.Attributes)
         {
             if (attribute.Type != RadiusAttributeType.VendorSpecific || attribute.Value.Length < 4
-                || VendorSpecific.VendorId(attribute.Value.Span) != Microsoft) continue;
+                || VendorSpecific.VendorId(attribute.Value.Span) != VendorSpecific.Microsoft) continue;
             subAttributes.Clear();
             if (!VendorSpecific.TryReadSubAttributes(attribute.Value, subAttributes)) continue;
             foreach (var sub in subAttributes)
@@ -112,7 +112,6 @@ public sealed class CredentialReader
 
     private static readonly System.Text.UTF8Encoding StrictUtf8 = new(false, throwOnInvalidBytes: true);
 
-    private const uint Microsoft = 311;
     private const byte MsChapResponse = 1;
     private const byte MsChapChallenge = 11;
     private const byte MsChap2Response = 25;

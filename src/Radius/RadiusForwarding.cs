@@ -8,7 +8,6 @@ namespace Ixrivex.AuthProxy.Radius;
 /// </summary>
 public static class RadiusForwarding
 {
-    private const uint Microsoft = 311;
     private const byte MsMppeSendKey = 16;
     private const byte MsMppeRecvKey = 17;
 
@@ -91,7 +90,7 @@ public static class RadiusForwarding
 
             subAttributes.Clear();
             if (attribute.Type != RadiusAttributeType.VendorSpecific || value.Length < 4
-                || VendorSpecific.VendorId(value.Span) != Microsoft
+                || VendorSpecific.VendorId(value.Span) != VendorSpecific.Microsoft
                 || !VendorSpecific.TryReadSubAttributes(value, subAttributes)
                 || !subAttributes.Exists(sub => sub.Type is MsMppeSendKey or MsMppeRecvKey))
             {

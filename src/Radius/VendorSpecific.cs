@@ -5,6 +5,9 @@ namespace Ixrivex.AuthProxy.Radius;
 /// <summary>The value of a Vendor-Specific attribute (RFC 2865, 5.26): a vendor number, then sub-attributes.</summary>
 public static class VendorSpecific
 {
+    /// <summary>Microsoft's vendor number, of the MS-CHAP and MS-MPPE attributes (RFC 2548).</summary>
+    public const uint Microsoft = 311;
+
     /// <summary>The vendor number: the first four octets, big-endian.</summary>
     public static uint VendorId(ReadOnlySpan<byte> value) => BinaryPrimitives.ReadUInt32BigEndian(value);
 

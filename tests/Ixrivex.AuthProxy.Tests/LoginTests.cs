@@ -31,7 +31,7 @@ public class LoginTests
         using (stub)
         await using (proxy)
         {
-            var answer = Peers.Radclient(proxy.Port(config), "auth",
+            var answer = Peers.Radclient(Peers.Port(config), "auth",
                 "User-Name=alice,User-Password=alice-password,Calling-Station-Id=\"198.51.100.7\",Message-Authenticator=0x00");
             Assert.Contains("Received Access-Accept", answer);
             Assert.Contains("Reply-Message = \"Hello alice\"", answer);
@@ -48,7 +48,7 @@ public class LoginTests
         var (proxy, config, stub, _) = await StartAsync(null, new StubUser("bob", "bob-key", "deny"));
         using (stub)
         await using (proxy)
-            Assert.Contains("Received Access-Reject", Peers.Radclient(proxy.Port(config), "auth", BobPassword));
+            Assert.Contains("Received Access-Reject", Peers.Radclient(Peers.Port(config), "auth", BobPassword));
     }
 
     [Fact]
@@ -59,7 +59,7 @@ public class LoginTests
         using (stub)
         await using (proxy)
         {
-            Assert.Contains("Received Access-Reject", Peers.Radclient(proxy.Port(config), "auth", BobPassword));
+            Assert.Contains("Received Access-Reject", Peers.Radclient(Peers.Port(config), "auth", BobPassword));
             Assert.DoesNotContain("withdrawn", pushes.ToString());
         }
 
@@ -71,7 +71,7 @@ public class LoginTests
         using (stub)
         await using (proxy)
         {
-            Assert.Contains("Received Access-Reject", Peers.Radclient(proxy.Port(config), "auth", BobPassword));
+            Assert.Contains("Received Access-Reject", Peers.Radclient(Peers.Port(config), "auth", BobPassword));
             Assert.Contains("withdrawn", pushes.ToString());
         }
     }
@@ -85,7 +85,7 @@ public class LoginTests
         using (stub)
         await using (proxy)
         {
-            var port = proxy.Port(config);
+            var port = Peers.Port(config);
             Assert.Contains("Received Access-Reject", Peers.Radclient(port, "auth",
                 "User-Name=alice,User-Password=wrong,Message-Authenticator=0x00"));
             var carol = Peers.Radclient(port, "auth", "User-Name=carol,User-Password=carol-password,Message-Authenticator=0x00");
@@ -107,7 +107,7 @@ public class LoginTests
         using (stub)
         await using (proxy)
         {
-            var answer = Peers.Radclient(proxy.Port(config), "auth", download);
+            var answer = Peers.Radclient(Peers.Port(config), "auth", download);
             Assert.Contains("Received Access-Accept", answer);
             Assert.Contains("Cisco-AVPair = \"ip:inacl#1=permit ip any any\"", answer);
             Assert.DoesNotContain("auths", pushes.ToString());
@@ -117,7 +117,7 @@ public class LoginTests
         using (stub)
         await using (proxy)
         {
-            Assert.Contains("Received Access-Accept", Peers.Radclient(proxy.Port(config), "auth", download));
+            Assert.Contains("Received Access-Accept", Peers.Radclient(Peers.Port(config), "auth", download));
             Assert.Contains("push to acl-key", pushes.ToString());
         }
     }
@@ -129,9 +129,9 @@ public class LoginTests
         using (stub)
         await using (proxy)
         {
-            Assert.Contains("Received Access-Reject", Peers.Radclient(proxy.Port(config), "auth",
+            Assert.Contains("Received Access-Reject", Peers.Radclient(Peers.Port(config), "auth",
                 "User-Password=alice-password,Message-Authenticator=0x00"));
-            Assert.DoesNotContain("Received", Peers.Radclient(proxy.Port(config), "auth",
+            Assert.DoesNotContain("Received", Peers.Radclient(Peers.Port(config), "auth",
                 "User-Name=alice,User-Password=alice-password", timeout: 1));
         }
     }
@@ -145,7 +145,7 @@ public class LoginTests
             var request = Packets.AccessRequest(Peers.GatewaySecret, Packets.Text(RadiusAttributeType.UserName, "bob"),
                 Packets.Text(RadiusAttributeType.UserPassword, "bob-password")).Bytes.ToArray();
             using var gateway = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-            var proxyAt = new IPEndPoint(IPAddress.Loopback, proxy.Port(config));
+            var proxyAt = new IPEndPoint(IPAddress.Loopback, Peers.Port(config));
             await gateway.SendAsync(request, proxyAt);
             await gateway.SendAsync(request, proxyAt);
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
@@ -169,8 +169,8 @@ public class LoginTests
         using (stub)
         await using (proxy)
         {
-            Assert.Contains("Received Access-Accept", Peers.Radclient(proxy.Port(config), "auth", AlicePassword));
-            Assert.Contains("Received Access-Reject", Peers.Radclient(proxy.Port(config), "auth", AlicePassword));
+            Assert.Contains("Received Access-Accept", Peers.Radclient(Peers.Port(config), "auth", AlicePassword));
+            Assert.Contains("Received Access-Reject", Peers.Radclient(Peers.Port(config), "auth", AlicePassword));
             Assert.Single(pushes.ToString().Split('\n'), line => line.Contains("push to"));
             Assert.Contains("\"result\":\"push_limited\"", proxy.Log());
         }

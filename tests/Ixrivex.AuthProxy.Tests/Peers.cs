@@ -18,7 +18,6 @@ internal static class Peers
     public const string UpstreamSecret = "upstream-secret-0123456789";
     public const string GatewaySecret = "gateway-secret-0123456789";
     public const int FreeRadiusPort = 18120;
-    public const int FreeRadiusAccountingPort = 18130;
 
     private static readonly Lazy<Process?> s_freeRadius = new(StartFreeRadius);
 
@@ -39,6 +38,10 @@ internal static class Peers
         socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
         return ((IPEndPoint)socket.LocalEndPoint!).Port;
     }
+
+    public static int Port(JsonObject config) => (int)config["listen"]!["port"]!;
+
+    public static int AccountingPort(JsonObject config) => (int)config["accounting"]!["listen"]!["port"]!;
 
     /// <summary>The example configuration, on ports of its own, for a stand-in at <paramref name="apiPort"/>.</summary>
     public static JsonObject ExampleConfig(int apiPort)
@@ -136,8 +139,6 @@ internal sealed class RunningProxy : IAsyncDisposable
     }
 
     public Task<int> Exit => _run;
-
-    public int Port(JsonObject config) => (int)config["listen"]!["port"]!;
 
     /// <summary>The log lines so far.</summary>
     public string Log()

@@ -42,7 +42,7 @@ public class RunTests
     public async Task APortInUseOrAConfigurationThatIsNotValidEndsTheStart()
     {
         var config = Peers.ExampleConfig(Peers.FreePort(SocketType.Stream));
-        using (new UdpClient(new IPEndPoint(IPAddress.Loopback, (int)config["accounting"]!["listen"]!["port"]!)))
+        using (new UdpClient(new IPEndPoint(IPAddress.Loopback, Peers.AccountingPort(config))))
         {
             var proxy = await RunningProxy.StartAsync(config);
             Assert.Equal(3, await proxy.Exit);
@@ -62,7 +62,7 @@ public class RunTests
         var config = Peers.ExampleConfig(Peers.FreePort(SocketType.Stream));
         await using (var debug = await RunningProxy.StartAsync(config, LogLevel.Debug))
         {
-            Peers.Radclient(debug.Port(config), "status", "Message-Authenticator=0x00");
+            Peers.Radclient(Peers.Port(config), "status", "Message-Authenticator=0x00");
             Assert.Contains("\"event\":\"status_server_answered\"", debug.Log());
         }
         await using var warn = await RunningProxy.StartAsync(Peers.ExampleConfig(Peers.FreePort(SocketType.Stream)), LogLevel.Warn);
@@ -102,7 +102,7 @@ public class RunTests
         config["clients"]![0]!["secretEnv"] = "IXRIVEX_TEST_GATEWAY_SECRET";
         var proxy = await RunningProxy.StartAsync(config);
         Assert.True(proxy.Started);
-        Assert.Contains("Received Access-Accept", Peers.Radclient(proxy.Port(config), "status", "Message-Authenticator=0x00"));
+        Assert.Contains("Received Access-Accept", Peers.Radclient(Peers.Port(config), "status", "Message-Authenticator=0x00"));
         Assert.Equal(0, await proxy.StopAsync());
         Assert.Contains("secretEnv of client \\u0022vpn-gateway\\u0022: a secret in an environment variable of a Windows service", proxy.Log());
 

@@ -16,17 +16,15 @@ public class ServerTests
 
     public ServerTests() => Peers.EnsureFreeRadius();
 
-    private static int AccountingPort(JsonObject config) => (int)config["accounting"]!["listen"]!["port"]!;
-
     [Fact]
     public async Task StatusServerIsAnsweredOnBothPortsOnlyWhenSignedWithTheSecret()
     {
         var config = Peers.ExampleConfig(Peers.FreePort(SocketType.Stream));
         await using var proxy = await RunningProxy.StartAsync(config);
-        var port = proxy.Port(config);
+        var port = Peers.Port(config);
 
         Assert.Contains("Received Access-Accept", Peers.Radclient(port, "status", "Message-Authenticator=0x00"));
-        Assert.Contains("Received Accounting-Response", Peers.Radclient(AccountingPort(config), "status", "Message-Authenticator=0x00"));
+        Assert.Contains("Received Accounting-Response", Peers.Radclient(Peers.AccountingPort(config), "status", "Message-Authenticator=0x00"));
         Assert.DoesNotContain("Received", Peers.Radclient(port, "status", "NAS-Identifier=gw", timeout: 1));
         Assert.DoesNotContain("Received", Peers.Radclient(port, "status", "Message-Authenticator=0x00", "wrong-secret", timeout: 1));
         Assert.Contains("\"event\":\"status_server_not_signed\"", proxy.Log());
@@ -39,7 +37,7 @@ public class ServerTests
         var config = Peers.ExampleConfig(Peers.FreePort(SocketType.Stream));
         config["clients"]![0]!["statusServer"] = false;
         await using var proxy = await RunningProxy.StartAsync(config);
-        Assert.DoesNotContain("Received", Peers.Radclient(proxy.Port(config), "status", "Message-Authenticator=0x00", timeout: 1));
+        Assert.DoesNotContain("Received", Peers.Radclient(Peers.Port(config), "status", "Message-Authenticator=0x00", timeout: 1));
     }
 
     [Fact]
@@ -47,16 +45,16 @@ public class ServerTests
     {
         var config = Peers.ExampleConfig(Peers.FreePort(SocketType.Stream));
         var proxy = await RunningProxy.StartAsync(config);
-        Assert.Contains("Received Accounting-Response", Peers.Radclient(AccountingPort(config), "acct", Accounting));
-        Assert.DoesNotContain("Received", Peers.Radclient(AccountingPort(config), "acct", Accounting, "wrong-secret", timeout: 1));
+        Assert.Contains("Received Accounting-Response", Peers.Radclient(Peers.AccountingPort(config), "acct", Accounting));
+        Assert.DoesNotContain("Received", Peers.Radclient(Peers.AccountingPort(config), "acct", Accounting, "wrong-secret", timeout: 1));
 
         // the same datagram twice: the second is answered with the same octets
         var request = Packets.Parse(RadiusForwarding.BuildAccountingRequest(
             Packets.AccessRequest(Peers.GatewaySecret, Packets.Text(RadiusAttributeType.UserName, "bob")), 5,
             Encoding.UTF8.GetBytes(Peers.GatewaySecret)));
         using var gateway = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        var first = await SendAsync(gateway, request, AccountingPort(config));
-        var second = await SendAsync(gateway, request, AccountingPort(config));
+        var first = await SendAsync(gateway, request, Peers.AccountingPort(config));
+        var second = await SendAsync(gateway, request, Peers.AccountingPort(config));
         Assert.Equal(first, second);
         Assert.Equal(RadiusCode.AccountingResponse, Packets.Parse(first).Code);
 
@@ -72,7 +70,7 @@ public class ServerTests
         var config = Peers.ExampleConfig(Peers.FreePort(SocketType.Stream));
         config["accounting"]!.AsObject().Remove("servers");
         await using (var proxy = await RunningProxy.StartAsync(config))
-            Assert.Contains("Received Accounting-Response", Peers.Radclient(AccountingPort(config), "acct", Accounting));
+            Assert.Contains("Received Accounting-Response", Peers.Radclient(Peers.AccountingPort(config), "acct", Accounting));
 
         config = Peers.ExampleConfig(Peers.FreePort(SocketType.Stream));
         config["accounting"]!["servers"]![0]!["port"] = Peers.FreePort();
@@ -80,7 +78,7 @@ public class ServerTests
         config["accounting"]!["tries"] = 1;
         await using (var proxy = await RunningProxy.StartAsync(config))
         {
-            Assert.DoesNotContain("Received", Peers.Radclient(AccountingPort(config), "acct", Accounting, timeout: 2));
+            Assert.DoesNotContain("Received", Peers.Radclient(Peers.AccountingPort(config), "acct", Accounting, timeout: 2));
             Assert.Contains("\"event\":\"accounting_server_not_answering\"", await proxy.LogOnceAsync("accounting_server_not_answering"));
         }
     }
