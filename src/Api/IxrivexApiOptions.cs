@@ -4,7 +4,7 @@ using Ixrivex.AuthProxy.Clients;
 namespace Ixrivex.AuthProxy.Api;
 
 /// <summary>
-/// Everything <see cref="IxrivexApiClient"/> needs in one place: the address of the
+/// Everything <see cref="IxrivexApi"/> needs in one place: the address of the
 /// Ixrivex Management Server, the service the proxy asks about and the client it
 /// authenticates as there.
 /// </summary>

@@ -559,7 +559,7 @@ internal sealed class ServerExchange
             // This write is not under the lock, unlike the other writes to LookupAfter; it delays
             // the next lookup by LookupAgainAfterFailure.
             state.LookupAfter = _time.GetTimestamp() + _lookupAgainTicks;
-            _counters.Add(_names.NoAnswer);
+            _counters.Add(_names.NamesNotResolved);
             Warn(state, Warning.Name, _names.LookupFailed, exception.Message);
         }
         finally

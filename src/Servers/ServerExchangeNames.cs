@@ -19,6 +19,7 @@ internal sealed class ServerExchangeNames
         RequestsRefused = Counter.ServerRequestsRefused,
         RequestsRefusedClient = Counter.ServerRequestsRefusedClient,
         SocketErrors = Counter.ServerSocketErrors,
+        NamesNotResolved = Counter.ServerNamesNotResolved,
     };
 
     /// <summary>An accounting server's drops other than a wrong signature share one counter.</summary>
@@ -36,6 +37,7 @@ internal sealed class ServerExchangeNames
         RequestsRefused = Counter.AccountingServerRequestsRefused,
         RequestsRefusedClient = Counter.AccountingServerRequestsRefusedClient,
         SocketErrors = Counter.AccountingServerSocketErrors,
+        NamesNotResolved = Counter.AccountingServerNamesNotResolved,
     };
 
     private ServerExchangeNames(string prefix)
@@ -62,6 +64,7 @@ internal sealed class ServerExchangeNames
     public required Counter RequestsRefused { get; init; }
     public required Counter RequestsRefusedClient { get; init; }
     public required Counter SocketErrors { get; init; }
+    public required Counter NamesNotResolved { get; init; }
 
     public string RequestsRefusedEvent { get; }
     public string ReplyNoMessageAuthenticator { get; }

@@ -113,6 +113,16 @@ public class ServerTests
         }, counters, log, TimeProvider.System);
         Assert.Equal(PasswordVerdict.NoAnswer, (await down.CheckAsync(Packets.Request(alice, client), CancellationToken.None)).Verdict);
         Assert.Equal(1, counters.Get(Counter.ServerNoAnswer));
+
+        // a name that does not resolve is one no-answer, and counted as not resolved
+        var unresolved = new ServerPasswordCheck(new PasswordCheckOptions
+        {
+            Servers = [new RadiusServer("nowhere", "no-such-host.invalid", 18120, new Clients.SharedSecret(Peers.UpstreamSecret))],
+            Timeout = TimeSpan.FromMilliseconds(300), Tries = 1,
+        }, counters, log, TimeProvider.System);
+        Assert.Equal(PasswordVerdict.NoAnswer, (await unresolved.CheckAsync(Packets.Request(alice, client), CancellationToken.None)).Verdict);
+        Assert.Equal(2, counters.Get(Counter.ServerNoAnswer));
+        Assert.Equal(1, counters.Get(Counter.ServerNamesNotResolved));
     }
 
     [Fact]
