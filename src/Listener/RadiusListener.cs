@@ -295,7 +295,11 @@ public sealed class RadiusListener : IDisposable
         }
 
         // Handlers that miss the deadline see the token cancelled and end in HandleAsync's
-        // cancellation catch without being counted as failures.
-        await _handlerStop.CancelAsync().ConfigureAwait(false);
+        // cancellation catch without being counted as failures. A Dispose has cancelled them already,
+        // and its source can no longer be cancelled.
+        if (!_handlerToken.IsCancellationRequested)
+        {
+            await _handlerStop.CancelAsync().ConfigureAwait(false);
+        }
     }
 }

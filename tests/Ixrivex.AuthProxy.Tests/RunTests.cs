@@ -4,7 +4,11 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Text.Json.Nodes;
+using Ixrivex.AuthProxy.Accounting;
+using Ixrivex.AuthProxy.Clients;
 using Ixrivex.AuthProxy.Diagnostics;
+using Ixrivex.AuthProxy.Listener;
+using Ixrivex.AuthProxy.Radius;
 using Ixrivex.AuthProxy.Service;
 
 namespace Ixrivex.AuthProxy.Tests;
@@ -36,6 +40,19 @@ public class RunTests
         Assert.Equal(0, process.ExitCode);
         Assert.Contains("\"event\":\"counters\",\"received\":0,", output.ToString());
         Assert.EndsWith("\"event\":\"stopped\"}", output.ToString().Trim());
+    }
+
+    [Fact]
+    public async Task AListenerClosedWhileItReceivesReturns()
+    {
+        var (counters, log) = (new Counters(), new Log(TextWriter.Null, LogLevel.Info));
+        var accounting = new AccountingOptions { Listen = new IPEndPoint(IPAddress.Loopback, 0) };
+        var listener = new RadiusListener(new ListenerOptions { EndPoint = accounting.Listen, AcceptedCodes = new HashSet<RadiusCode>() },
+            new ClientTable([]), new AccountingHandler(accounting, null, counters, log, TimeProvider.System), counters, log);
+        listener.Start();
+        var run = listener.RunAsync(CancellationToken.None);
+        listener.Dispose();
+        await run;
     }
 
     [Fact]
