@@ -190,7 +190,7 @@ internal static class Program
 		// Without a log file nothing is written, because a service has no console to write to.
 		if (logFile != null) try
 		{
-			using var file = LogFileWriter.Open(logFile, 10L * 1024 * 1024, 5, null);
+			using var file = LogFileWriter.Open(logFile, LogFileWriter.DefaultMaxBytes, LogFileWriter.DefaultKeep, null);
 			var log = new Log(file, LogLevel.Error, null);
 			log.Error("service_failed", [
 				LogField.Of("detail", "the handler for the controls of the service could not be registered"),
@@ -202,8 +202,7 @@ internal static class Program
 			// the failure cannot be written anywhere else
 		}
 
-		// This is the same value as ExitStart.
-		return 3;
+		return ExitStart;
 	}
 
 	/// <summary>
@@ -225,7 +224,7 @@ internal static class Program
 		if (logFile != null)
 			try
 			{
-				file = LogFileWriter.Open(logFile, 10L * 1024 * 1024, 5, null);
+				file = LogFileWriter.Open(logFile, LogFileWriter.DefaultMaxBytes, LogFileWriter.DefaultKeep, null);
 			}
 			catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
 				or ArgumentException or NotSupportedException)

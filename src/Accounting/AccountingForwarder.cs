@@ -89,8 +89,7 @@ public sealed class AccountingForwarder
             var kept = new List<RadiusAttribute>(reply.Attributes.Count);
             foreach (var attribute in reply.Attributes)
             {
-                // 33 is Proxy-State and 80 is Message-Authenticator.
-                if (attribute.Type is not (33 or 80))
+                if (attribute.Type is not (RadiusAttributeType.ProxyState or RadiusAttributeType.MessageAuthenticator))
                 {
                     kept.Add(attribute);
                 }

@@ -186,7 +186,7 @@ public sealed class AccountingHandler : IRadiusHandler
         attributes = answer.Attributes;
         // An answer that would not fit into one RADIUS packet is sent without the
         // server's attributes.
-        if (RadiusCrypto.AccountingResponseLength(packet, attributes) > 4096)
+        if (RadiusCrypto.AccountingResponseLength(packet, attributes) > RadiusPacket.MaxLength)
         {
             _log.Warn("accounting_response_attributes_left_out", LogField.Of("client", client.Name));
             attributes = [];

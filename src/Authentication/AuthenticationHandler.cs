@@ -76,7 +76,7 @@ public sealed class AuthenticationHandler : IRadiusHandler
         // a packet can never be sent, and parsing and running a
         // login whose answer will only ever fail to send is work
         // with a timeout attached.
-        if (RadiusCrypto.MinimumReplyLength(packet) > 4096)
+        if (RadiusCrypto.MinimumReplyLength(packet) > RadiusPacket.MaxLength)
         {
             _counters.Add(Counter.DroppedUnanswerable);
             return;

@@ -108,10 +108,10 @@ public sealed class ProxyConfig
         var packetsInWorkPerClient = ReadLimit(file.Limits?.PacketsInWorkPerClient, DefaultPacketsInWorkPerClient, "limits.packetsInWorkPerClient", result);
         var logins = new LoginOptions
         {
-            LoginTimeout = TimeSpan.FromSeconds(ReadNumber(file.Logins?.TimeoutSeconds, 30, 5, 300, "logins.timeoutSeconds", result)),
-            ReplyCacheTime = TimeSpan.FromSeconds(ReadNumber(file.Logins?.ReplyCacheSeconds, 30, 5, 60, "logins.replyCacheSeconds", result)),
-            ApprovalReuseTime = TimeSpan.FromSeconds(ReadNumber(file.Logins?.ApprovalReuseSeconds, 10, 0, 60, "logins.approvalReuseSeconds", result)),
-            PushesPerMinute = ReadNumber(file.Logins?.PushesPerMinute, 3, 1, 60, "logins.pushesPerMinute", result)
+            LoginTimeout = TimeSpan.FromSeconds(ReadNumber(file.Logins?.TimeoutSeconds, LoginOptions.DefaultTimeoutSeconds, 5, 300, "logins.timeoutSeconds", result)),
+            ReplyCacheTime = TimeSpan.FromSeconds(ReadNumber(file.Logins?.ReplyCacheSeconds, LoginOptions.DefaultReplyCacheSeconds, 5, 60, "logins.replyCacheSeconds", result)),
+            ApprovalReuseTime = TimeSpan.FromSeconds(ReadNumber(file.Logins?.ApprovalReuseSeconds, LoginOptions.DefaultApprovalReuseSeconds, 0, 60, "logins.approvalReuseSeconds", result)),
+            PushesPerMinute = ReadNumber(file.Logins?.PushesPerMinute, LoginOptions.DefaultPushesPerMinute, 1, 60, "logins.pushesPerMinute", result)
         };
 
         // Secrets in files are read relative to the configuration file, so the
@@ -216,14 +216,14 @@ public sealed class ProxyConfig
             ok = false;
         }
 
-        var port = section.Port ?? 514;
+        var port = section.Port ?? SyslogOptions.DefaultPort;
         if (port is < 1 or > 65535)
         {
             result.Errors.Add("log.syslog.port must be between 1 and 65535");
             ok = false;
         }
 
-        if (!SyslogOptions.TryParseFacility(section.Facility ?? "auth", out var facility))
+        if (!SyslogOptions.TryParseFacility(section.Facility ?? SyslogOptions.DefaultFacility, out var facility))
         {
             result.Errors.Add("log.syslog.facility is not a facility name; known are " + string.Join(", ", SyslogOptions.Facilities));
             ok = false;
@@ -244,12 +244,12 @@ public sealed class ProxyConfig
 
         // Defaults to the address of listen and port 1813; two sockets cannot share one port.
         var listen = ReadListen(section.Listen, "accounting.listen",
-            mainListen?.Address.ToString() ?? "0.0.0.0", 1813, result);
+            mainListen?.Address.ToString() ?? "0.0.0.0", AccountingOptions.DefaultPort, result);
         // Binding 1812 and 0.0.0.0:1812 (or :::1812) is one socket conflict, and is caught here.
         if (listen is not null && mainListen is not null && listen.Port == mainListen.Port &&
             (listen.Address.Equals(mainListen.Address) || IsAnyAddress(listen.Address) || IsAnyAddress(mainListen.Address)))
         {
-            result.Errors.Add($"accounting.listen: port {listen.Port} is the port of listen. Accounting needs a port of its own ({1813} unless given)");
+            result.Errors.Add($"accounting.listen: port {listen.Port} is the port of listen. Accounting needs a port of its own ({AccountingOptions.DefaultPort} unless given)");
             // Clearing listen turns accounting off in the result, but the error already stops the
             // configuration from loading. The steps that follow still run so that their errors are
             // reported too.
@@ -324,10 +324,9 @@ public sealed class ProxyConfig
         var secret = ReadSecret(section.ClientSecret, section.ClientSecretEnv, section.ClientSecretFile, "ixrivex", baseDirectory, environment, result, "clientSecret");
         ok &= secret is not null;
 
-        var timeoutSeconds = ReadNumber(section.TimeoutSeconds, 5, 1, 30, "ixrivex.timeoutSeconds", result);
-        var title = ReadTemplate(section.MessageTitle, "VPN authentication", "ixrivex.messageTitle", result);
-        var description = ReadTemplate(section.MessageDescription,
-            "Do you want to allow VPN access for user {user}? Gateway: {gateway}. From: {address}.",
+        var timeoutSeconds = ReadNumber(section.TimeoutSeconds, IxrivexApiOptions.DefaultTimeoutSeconds, 1, 30, "ixrivex.timeoutSeconds", result);
+        var title = ReadTemplate(section.MessageTitle, IxrivexApiOptions.DefaultTitle, "ixrivex.messageTitle", result);
+        var description = ReadTemplate(section.MessageDescription, IxrivexApiOptions.DefaultDescription,
             "ixrivex.messageDescription", result);
         // Each template is parsed even when the other fails, so both problems appear in the same
         // report.
@@ -505,7 +504,7 @@ public sealed class ProxyConfig
             if (client.MatchesAnyAddress) result.Warnings.Add($"{where} accepts packets from any address. List the gateway addresses instead.");
             // The length is counted in characters of the text as read, after any trailing line
             // ending has been stripped from a secret file.
-            if (secret.Length < 16) result.Warnings.Add($"{where}: the secret is shorter than {16} characters");
+            if (secret.Length < SharedSecret.RecommendedMinLength) result.Warnings.Add($"{where}: the secret is shorter than {SharedSecret.RecommendedMinLength} characters");
 
             clients.Add(client);
         }
@@ -561,7 +560,7 @@ public sealed class ProxyConfig
             }
 
             // For login defaults to 1812 and for accounting 1813.
-            var port = item.Port ?? (accounting ? 1813 : DefaultPort);
+            var port = item.Port ?? (accounting ? AccountingOptions.DefaultPort : DefaultPort);
             if (port is < 1 or > 65535)
             {
                 result.Errors.Add($"{where}: port must be between 1 and 65535");
@@ -637,8 +636,8 @@ public sealed class ProxyConfig
 
             if (!server.RequireMessageAuthenticator && !accounting)
                 result.Warnings.Add($"{where}: replies without Message-Authenticator are accepted. Update the server if it can sign its replies.");
-            if (secret.Length < 16)
-                result.Warnings.Add($"{where}: the secret is shorter than {16} characters");
+            if (secret.Length < SharedSecret.RecommendedMinLength)
+                result.Warnings.Add($"{where}: the secret is shorter than {SharedSecret.RecommendedMinLength} characters");
 
             servers.Add(server);
         }

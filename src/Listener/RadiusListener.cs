@@ -72,7 +72,7 @@ public sealed class RadiusListener : IDisposable
     {
         // One octet more than the largest accepted packet, so a datagram of 4097 octets or more is
         // seen as too long rather than cut to fit.
-        var buffer = GC.AllocateUninitializedArray<byte>(4096 + 1);
+        var buffer = GC.AllocateUninitializedArray<byte>(RadiusPacket.MaxLength + 1);
         EndPoint anySender = new IPEndPoint(
             _socket.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0);
 
@@ -171,7 +171,7 @@ public sealed class RadiusListener : IDisposable
             return;
         }
 
-        if (datagram.Length > 4096)
+        if (datagram.Length > RadiusPacket.MaxLength)
         {
             _counters.Add(Counter.DroppedOversized);
             return;

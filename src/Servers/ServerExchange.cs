@@ -279,7 +279,7 @@ internal sealed class ServerExchange
         }
 
         // the protocol's largest packet, plus a byte to see it crossed
-        var buffer = ArrayPool<byte>.Shared.Rent(4097);
+        var buffer = ArrayPool<byte>.Shared.Rent(RadiusPacket.MaxLength + 1);
         Socket? socket = null;
         try
         {
@@ -330,7 +330,7 @@ internal sealed class ServerExchange
                     SocketReceiveFromResult received;
                     try
                     {
-                        received = await socket.ReceiveFromAsync(buffer.AsMemory(0, 4097), SocketFlags.None, anySender, linked.Token).ConfigureAwait(false);
+                        received = await socket.ReceiveFromAsync(buffer.AsMemory(0, RadiusPacket.MaxLength + 1), SocketFlags.None, anySender, linked.Token).ConfigureAwait(false);
                     }
                     catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
                     {
@@ -384,7 +384,7 @@ internal sealed class ServerExchange
 
         // 4096 is the largest allowed packet; a received length of 4097 means the datagram was
         // longer and was cut.
-        if (datagram.Length > 4096 || !RadiusPacket.TryParse(datagram, out var packet, out _))
+        if (datagram.Length > RadiusPacket.MaxLength || !RadiusPacket.TryParse(datagram, out var packet, out _))
         {
             Dropped(_names.DroppedMalformed, server, "malformed");
             return null;
