@@ -146,7 +146,7 @@ internal static class Program
 			using var interrupted = new CancellationTokenSource();
 			// Setting Cancel keeps the process alive so the checks can end through the token and
 			// the exit code for a failed check is returned instead of the process being killed.
-			Console.CancelKeyPress += (_, event_) => { event_.Cancel = true; interrupted.Cancel(); };
+			Console.CancelKeyPress += (_, e) => { e.Cancel = true; interrupted.Cancel(); };
 			try
 			{
 				var ok = await Validation.RunAsync(result.Config!, Version, Console.Out, interrupted.Token)

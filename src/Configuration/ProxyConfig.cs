@@ -531,7 +531,7 @@ public sealed class ProxyConfig
         var addresses = new HashSet<IPEndPoint>();
         // Host names and IP literals are tracked in separate sets. A host name that resolves to an
         // address listed as a literal is therefore not caught as a duplicate.
-        var names2 = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var hostNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         for (var i = 0; i < sections.Count; i++)
         {
             var item = sections[i];
@@ -574,9 +574,9 @@ public sealed class ProxyConfig
             IPAddress? literal = null;
             // The slash check comes first because TryParseNetwork would accept a CIDR block; a
             // server must be one host, not a network.
-            if (!text.Contains('/', StringComparison.Ordinal) && ClientTable.TryParseNetwork(text, out var awkward))
+            if (!text.Contains('/', StringComparison.Ordinal) && ClientTable.TryParseNetwork(text, out var network))
             {
-                literal = awkward!.BaseAddress;
+                literal = network!.BaseAddress;
                 if (!RadiusServer.IsHostAddress(literal))
                 {
                     result.Errors.Add($"{where}: address must be the IP address or the host name of one host");
@@ -612,7 +612,7 @@ public sealed class ProxyConfig
                 {
                     hostName = text; // Looked up when the server is contacted.
                     // A spelling twice with nothing but capitalisation between them points at the same host.
-                    if (ok && !names2.Add($"{hostName}:{port}"))
+                    if (ok && !hostNames.Add($"{hostName}:{port}"))
                     {
                         result.Errors.Add($"{where}: address {hostName} with port {port} is listed more than once");
                         ok = false;

@@ -273,9 +273,9 @@ internal sealed class ServerExchange
         // A fresh random identifier per request; the same identifier and authenticator are resent
         // on every try, so a late answer to an earlier try is still accepted.
         var identifier = (byte)RandomNumberGenerator.GetInt32(256);
-        if (!question.TryBuild(state.Server, identifier, out var datagram, out var authenticator, out var error))
+        if (!question.TryBuild(state.Server, identifier, out var datagram, out var authenticator, out var instead))
         {
-            return error;
+            return instead;
         }
 
         // the protocol's largest packet, plus a byte to see it crossed

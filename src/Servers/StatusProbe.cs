@@ -124,7 +124,7 @@ public static class StatusProbe
                             received = await socket.ReceiveAsync(receiveBuffer, SocketFlags.None, limit.Token)
                                 .ConfigureAwait(false);
                         }
-                        catch (SocketException cut) when (cut.SocketErrorCode == SocketError.MessageSize)
+                        catch (SocketException exception) when (exception.SocketErrorCode == SocketError.MessageSize)
                         {
                             // A datagram larger than the buffer is ignored.
                             continue;
@@ -148,7 +148,7 @@ public static class StatusProbe
                 catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested) { }
             }
         }
-        catch (SocketException unheard) when (unheard.SocketErrorCode is SocketError.ConnectionReset or SocketError.ConnectionRefused)
+        catch (SocketException exception) when (exception.SocketErrorCode is SocketError.ConnectionReset or SocketError.ConnectionRefused)
         {
             // An ICMP "port unreachable" was reported on the connected socket: nothing listens there.
             return StatusAnswer.Refused;
