@@ -173,7 +173,6 @@ public sealed class AccountingHandler : IRadiusHandler
         }
 
         var answer = await _forwarder.ForwardAsync(request, cancellationToken).ConfigureAwait(false);
-        IReadOnlyList<RadiusAttribute> attributes;
         if (answer is null)
         {
             // No server answered: the gateway gets no answer either and retransmits.
@@ -183,7 +182,7 @@ public sealed class AccountingHandler : IRadiusHandler
             return null;
         }
 
-        attributes = answer.Attributes;
+        var attributes = answer.Attributes;
         // An answer that would not fit into one RADIUS packet is sent without the
         // server's attributes.
         if (RadiusCrypto.AccountingResponseLength(packet, attributes) > RadiusPacket.MaxLength)

@@ -125,7 +125,7 @@ public sealed class CredentialReader
     /// Appends one field: type, sub-type, a big-endian 16-bit
     /// length, then the value.
     /// </summary>
-    private static void Append(System.Security.Cryptography.IncrementalHash hmac,
+    private static void Append(IncrementalHash hmac,
                                byte type, byte subType, ReadOnlySpan<byte> value)
     {
         Span<byte> prefix = stackalloc byte[4];

@@ -185,7 +185,7 @@ internal sealed class ServerExchange
             var clientFull = entry == ShareEntry.ClientFull;
             // Only the client's own bound has its own counter; every refusal was already counted
             // above.
-            if (entry == ShareEntry.ClientFull)
+            if (clientFull)
             {
                 _counters.Add(_names.RequestsRefusedClient);
             }
@@ -212,7 +212,7 @@ internal sealed class ServerExchange
                 (_shares.Places, "all",
                     "As many requests wait for a server as the proxy allows; more get no reply until some are answered. The server answers slowly or not at all."),
         };
-        _log.Warn(_names.RequestsRefusedEvent, new[] { LogField.Of("client", client.Name), LogField.Of("limit", (long)limit), LogField.Of("limit_of", limitOf), LogField.Of("hint", hint) });
+        _log.Warn(_names.RequestsRefusedEvent, LogField.Of("client", client.Name), LogField.Of("limit", limit), LogField.Of("limit_of", limitOf), LogField.Of("hint", hint));
     }
 
     // When one of them has been left out because it did not answer, the others are asked first

@@ -19,14 +19,14 @@ public sealed class ServerPasswordCheck : IPasswordCheck
     private readonly Log _log;
     private readonly ServerExchange _exchange;
 
-    public ServerPasswordCheck(PasswordCheckOptions options, Counters counters, Log log, System.TimeProvider time,
-        System.Func<string, System.Threading.CancellationToken, System.Threading.Tasks.ValueTask<System.Net.IPAddress[]>>? lookUp = null,
+    public ServerPasswordCheck(PasswordCheckOptions options, Counters counters, Log log, TimeProvider time,
+        Func<string, CancellationToken, ValueTask<IPAddress[]>>? lookUp = null,
         int clients = 1)
     {
-        System.ArgumentNullException.ThrowIfNull(options);
-        System.ArgumentNullException.ThrowIfNull(counters);
-        System.ArgumentNullException.ThrowIfNull(log);
-        System.ArgumentNullException.ThrowIfNull(time);
+        ArgumentNullException.ThrowIfNull(options);
+        ArgumentNullException.ThrowIfNull(counters);
+        ArgumentNullException.ThrowIfNull(log);
+        ArgumentNullException.ThrowIfNull(time);
         _counters = counters;
         _log = log;
         _exchange = new ServerExchange(options, ServerExchangeNames.PasswordCheck, counters, log, time, lookUp, clients);
@@ -36,9 +36,9 @@ public sealed class ServerPasswordCheck : IPasswordCheck
     public int RequestsPerClient => _exchange.RequestsPerClient;
 
     /// <summary>The verdict the servers give on the request, or no answer when none of them gave one.</summary>
-    public async System.Threading.Tasks.ValueTask<PasswordCheckResult> CheckAsync(RadiusRequest request, System.Threading.CancellationToken cancellationToken)
+    public async ValueTask<PasswordCheckResult> CheckAsync(RadiusRequest request, CancellationToken cancellationToken)
     {
-        System.ArgumentNullException.ThrowIfNull(request);
+        ArgumentNullException.ThrowIfNull(request);
         // A null from the exchange means no server gave a taken reply; it becomes NoAnswer rather
         // than a refusal.
         return await _exchange.AskAsync(new Question(this, request), request.Client, cancellationToken)
@@ -83,7 +83,7 @@ public sealed class ServerPasswordCheck : IPasswordCheck
         /// <summary>The verdict in the server's reply, or the reason the reply is not taken: a wrong identifier or code, a failed
         /// integrity check, or a missing message authenticator. A reply whose translated attributes are too long or malformed is
         /// taken as a refusal.</summary>
-        public ReplyRead Read(RadiusServer server, byte identifier, System.ReadOnlySpan<byte> authenticator,
+        public ReplyRead Read(RadiusServer server, byte identifier, ReadOnlySpan<byte> authenticator,
             RadiusPacket reply, out PasswordCheckResult? result)
         {
             result = null;

@@ -18,13 +18,13 @@ public static class StatusProbe
 
     /// <summary>Probes the server at each of its addresses; a server known by name is looked up first, and one whose name
     /// resolves to no address is reported as such.</summary>
-    public static async System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<StatusProbeResult>> AskAsync(RadiusServer server,
-        ServerListOptions options, System.Threading.CancellationToken cancellationToken,
-        System.Func<string, System.Threading.CancellationToken, System.Threading.Tasks.ValueTask<System.Net.IPAddress[]>>? lookUp = null)
+    public static async Task<IReadOnlyList<StatusProbeResult>> AskAsync(RadiusServer server,
+        ServerListOptions options, CancellationToken cancellationToken,
+        Func<string, CancellationToken, ValueTask<IPAddress[]>>? lookUp = null)
     {
-        System.ArgumentNullException.ThrowIfNull(server);
-        System.ArgumentNullException.ThrowIfNull(options);
-        System.TimeSpan timeout = options.Timeout;
+        ArgumentNullException.ThrowIfNull(server);
+        ArgumentNullException.ThrowIfNull(options);
+        TimeSpan timeout = options.Timeout;
         int tries = options.Tries;
         IPEndPoint[] targets;
         if (server.EndPoint != null)
@@ -42,7 +42,7 @@ public static class StatusProbe
             }
         }
 
-        var results = new System.Collections.Generic.List<StatusProbeResult>(targets.Length);
+        var results = new List<StatusProbeResult>(targets.Length);
         foreach (IPEndPoint target in targets)
         {
             StatusAnswer answer = await AskAtAsync(target, server, timeout, tries, cancellationToken)
@@ -56,11 +56,11 @@ public static class StatusProbe
     }
 
     /// <summary>The usable addresses of a named server, at most eight, with its port applied; none when the lookup fails or times out.</summary>
-    private static async System.Threading.Tasks.Task<IPEndPoint[]> LookUpAsync(RadiusServer server,
-        System.TimeSpan lookupTimeout, System.Func<string, System.Threading.CancellationToken, System.Threading.Tasks.ValueTask<System.Net.IPAddress[]>>? lookUp,
-        System.Threading.CancellationToken cancellationToken)
+    private static async Task<IPEndPoint[]> LookUpAsync(RadiusServer server,
+        TimeSpan lookupTimeout, Func<string, CancellationToken, ValueTask<IPAddress[]>>? lookUp,
+        CancellationToken cancellationToken)
     {
-        using var limit = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        using var limit = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         // The lookup's own limit is linked to the caller's token, so either stops it.
         limit.CancelAfter(lookupTimeout);
         try
@@ -84,14 +84,14 @@ public static class StatusProbe
     }
 
     /// <summary>The system's address lookup, used when none is given.</summary>
-    private static async System.Threading.Tasks.ValueTask<IPAddress[]> SystemLookUp(string host, System.Threading.CancellationToken cancellationToken)
+    private static async ValueTask<IPAddress[]> SystemLookUp(string host, CancellationToken cancellationToken)
         => await Dns.GetHostAddressesAsync(host, cancellationToken).ConfigureAwait(false);
 
     /// <summary>Sends a Status-Server request to one address, resending it up to the number of tries, and reports the first
     /// verified answer; a reply that fails verification is remembered, and an unreachable port is reported as refused.</summary>
     [SuppressMessage("Design", "MA0051:Method is too long", Justification = "the exchange is the unit here, worked the one way")]
-    private static async System.Threading.Tasks.Task<StatusAnswer> AskAtAsync(IPEndPoint target, RadiusServer server,
-        System.TimeSpan timeout, int tries, System.Threading.CancellationToken cancellationToken)
+    private static async Task<StatusAnswer> AskAtAsync(IPEndPoint target, RadiusServer server,
+        TimeSpan timeout, int tries, CancellationToken cancellationToken)
     {
         byte[] authenticator = RandomNumberGenerator.GetBytes(16);
         // Any of the 256 identifier values; replies with another identifier are ignored in Read.
@@ -112,7 +112,7 @@ public static class StatusProbe
                 await socket.SendAsync(datagram, SocketFlags.None, cancellationToken).ConfigureAwait(false);
                 // Each try gets its own timeout; running out moves on to the next resend rather
                 // than ending the probe.
-                using var limit = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                using var limit = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
                 limit.CancelAfter(timeout);
                 try
                 {
@@ -165,13 +165,13 @@ public static class StatusProbe
 
     /// <summary>What one received datagram is worth: nothing when it is no reply to the request, otherwise whether it
     /// verifies against the request's authenticator and the server's secret, and whether it carries a message authenticator.</summary>
-    private static StatusAnswer? Read(System.ReadOnlySpan<byte> datagram, byte identifier, byte[] authenticator, RadiusServer server)
+    private static StatusAnswer? Read(ReadOnlySpan<byte> datagram, byte identifier, byte[] authenticator, RadiusServer server)
     {
         // Null means the datagram is ignored and the wait goes on, for oversized, unparsable or
         // foreign-identifier packets.
         if (datagram.Length > MaximumPacketLength || !RadiusPacket.TryParse(datagram, out RadiusPacket? reply, out _) || reply.Identifier != identifier)
             return null;
-        System.ReadOnlySpan<byte> secret = server.Secret.Octets;
+        ReadOnlySpan<byte> secret = server.Secret.Octets;
         switch (reply.Code)
         {
             case RadiusCode.AccessAccept:
